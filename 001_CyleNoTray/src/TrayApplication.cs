@@ -219,7 +219,7 @@ public sealed class TrayApplication : ApplicationContext
             {
                 consent.Shown += (_, _) => _store.Log(
                     $"consent shown: {consent.Width}x{consent.Height} " +
-                    $"dpi={consent.DeviceDpi} screen={Screen.PrimaryScreen?.WorkingArea}");
+                    $"dpi={DpiOf(consent)} screen={Screen.PrimaryScreen?.WorkingArea}");
 
                 if (consent.ShowDialog() != DialogResult.OK)
                 {
@@ -245,7 +245,7 @@ public sealed class TrayApplication : ApplicationContext
         }
         else
         {
-            _client.Configure(_state.ServerUrl ?? DefaultServerUrl, LocalStore.Unprotect(_state.ProtectedDeviceToken));
+            _client.Configure(_state.ServerUrl ?? DefaultServerUrl, TokenVault.Unprotect(_state.ProtectedDeviceToken));
         }
 
         if (_state.EmployeeId is Guid employeeId)
@@ -301,7 +301,7 @@ public sealed class TrayApplication : ApplicationContext
     {
         using var form = new PairingForm(_client, _state.ServerUrl ?? DefaultServerUrl, _state.PairedBefore);
 
-        form.Shown += (_, _) => _store.Log($"pairing shown: {form.Width}x{form.Height} dpi={form.DeviceDpi}");
+        form.Shown += (_, _) => _store.Log($"pairing shown: {form.Width}x{form.Height} dpi={DpiOf(form)}");
 
         if (form.ShowDialog() != DialogResult.OK || form.Result == null)
         {
@@ -316,7 +316,7 @@ public sealed class TrayApplication : ApplicationContext
         }
 
         _state.ServerUrl = form.ServerUrl;
-        _state.ProtectedDeviceToken = LocalStore.Protect(form.Result.DeviceToken);
+        _state.ProtectedDeviceToken = TokenVault.Protect(form.Result.DeviceToken);
         _state.EmployeeId = form.Result.EmployeeId;
         _state.DeviceId = form.Result.DeviceId;
         // A new pairing starts without a session, so no session from the old device is resumed
@@ -415,6 +415,13 @@ public sealed class TrayApplication : ApplicationContext
         }
 
         Shutdown();
+    }
+
+    /// <summary>Mono's WinForms has no Control.DeviceDpi; the control's graphics give the same figure.</summary>
+    private static int DpiOf(Control control)
+    {
+        using var graphics = control.CreateGraphics();
+        return (int)graphics.DpiX;
     }
 
     private bool IsBusyWithAttendance => _engine.IsClockedIn || _engine.IsClockingIn;

@@ -47,7 +47,7 @@ public sealed class HttpUpdateSource(Func<string> baseUrl) : IUpdateSource
         // installer in memory.
         using var response = await _http.GetAsync(Resolve(url), HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
-        await using var body = await response.Content.ReadAsStreamAsync(ct);
+        using var body = await response.Content.ReadAsStreamAsync(ct);
         await body.CopyToAsync(destination, ct);
     }
 

@@ -78,6 +78,9 @@ public sealed partial class SessionEngine
 
     public int UnreadNotifications => _unread;
 
+    /// <summary>A session is open, or a clock-in waits in the outbox to open one.</summary>
+    public bool IsClockedIn => _state.SessionId is not null || _state.PendingClockInEventId is not null;
+
     /// <summary>
     /// Reopens the open session this tray left behind, if there is one. A
     /// restart neither clocks the employee in nor clocks them out.
