@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.Security.Cryptography;
 using System.Text;
@@ -61,7 +60,7 @@ public sealed class PairingForm : Form
         var url = WebUrl.From(_serverUrl.Text.Trim(), "/devices");
         try
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Shell.Open(url);
         }
         catch (Exception)
         {

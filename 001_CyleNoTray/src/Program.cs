@@ -33,7 +33,7 @@ public static class Program
         File.WriteAllText(portFile, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
 
         var app = new TrayApplication();
-        _ = ListenAsync(listener, app);
+        _ = ListenAsync(listener, () => app.ExitRequested, app.RequestShowWindow);
         Application.Run(app);
         listener.Stop();
         File.Delete(portFile);
@@ -55,14 +55,15 @@ public static class Program
         }
     }
 
-    internal static async Task ListenAsync(TcpListener listener, TrayApplication app)
+    /// <summary>Shows the window for each later launch until the app is quitting.</summary>
+    internal static async Task ListenAsync(TcpListener listener, Func<bool> exitRequested, Action showWindow)
     {
-        while (!app.ExitRequested)
+        while (!exitRequested())
         {
             try
             {
                 using var client = await listener.AcceptTcpClientAsync();
-                if (!app.ExitRequested) app.RequestShowWindow();
+                if (!exitRequested()) showWindow();
             }
             catch (Exception exception) when (exception is SocketException or ObjectDisposedException or InvalidOperationException)
             {

@@ -53,6 +53,10 @@ public sealed class TrayApplication : ApplicationContext
             ContextMenuStrip = BuildMenu(),
         };
         _icon.DoubleClick += (_, _) => ShowWindow();
+        _icon.MouseClick += (_, e) =>
+        {
+            if (e.Button == MouseButtons.Left) ShowStatus();
+        };
 
         WireEngine();
         // Fire-and-forget on purpose: consent and pairing dialogs run from here, and the
@@ -473,7 +477,7 @@ public sealed class TrayApplication : ApplicationContext
     private void OpenWeb(string path = "")
     {
         // Shell execute opens the URL in the user's default browser.
-        Process.Start(new ProcessStartInfo(WebUrl.From(_state.ServerUrl ?? DefaultServerUrl, path)) { UseShellExecute = true });
+        Shell.Open(WebUrl.From(_state.ServerUrl ?? DefaultServerUrl, path));
     }
 
     private void Refresh()

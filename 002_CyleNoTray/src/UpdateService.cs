@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -114,6 +113,5 @@ public sealed class ShellUpdateInstaller : IUpdateInstaller
 {
     public bool CanInstall(StagedUpdate update) => File.Exists(update.Path);
 
-    public void Launch(StagedUpdate update) =>
-        Process.Start(new ProcessStartInfo(update.Path) { UseShellExecute = true });
+    public void Launch(StagedUpdate update) => Shell.Open(update.Path);
 }
