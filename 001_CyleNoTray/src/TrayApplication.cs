@@ -238,7 +238,8 @@ public sealed class TrayApplication : ApplicationContext
             }
         }
 
-        if (_state.ProtectedDeviceToken == null)
+        var firstPairing = _state.ProtectedDeviceToken == null;
+        if (firstPairing)
         {
             // A failed or cancelled first pairing has already shut the app down inside PairAsync,
             // so startup stops here.
@@ -259,6 +260,12 @@ public sealed class TrayApplication : ApplicationContext
             {
                 RelabelMenu();
             }
+        }
+
+        // A first pairing has already loaded the settings and started the engine.
+        if (firstPairing)
+        {
+            return;
         }
 
         // Settings load before resume so recovery and the run loop use server settings; RunAsync
