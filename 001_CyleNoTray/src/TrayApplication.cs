@@ -67,6 +67,8 @@ public sealed class TrayApplication : ApplicationContext
     private ContextMenuStrip BuildMenu()
     {
         var menu = new ContextMenuStrip();
+        // Replayed events change the waiting count without an engine event, so the status is read afresh.
+        menu.Opening += (_, _) => Refresh();
 
         _clockInItem.Click += async (_, _) => await ClockInAsync();
         _clockOutItem.Click += async (_, _) => await ClockOutAsync();

@@ -7,6 +7,7 @@
 //   --name S --company S --unit S --country S --locale ko|en
 //   --company-hours 09:00-18:00/12345 (start-end/weekdays, 0 = Sunday) | none
 //   --release-version V --release-file PATH [--release-wrong-hash]
+//   --data FILE (keeps devices, sessions and notifications across a restart of the stand-in)
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -17,7 +18,7 @@ var options = args.Select((arg, i) => (arg, i)).Where(p => p.arg.StartsWith("--"
     .ToDictionary(p => p.arg[2..], p => p.i + 1 < args.Length && !args[p.i + 1].StartsWith("--") ? args[p.i + 1] : "true");
 string Option(string name, string fallback) => options.TryGetValue(name, out var value) ? value : fallback;
 
-var world = new World(
+var world = new World(Option("data", ""),
     new Employee(Guid.NewGuid(), Option("name", "Kim Minji"), Option("company", "Cyle Co."), Option("unit", "Development"),
         Option("country", "KR"), Option("locale", "ko")),
     int.Parse(Option("idle-minutes", "5")), int.Parse(Option("heartbeat-seconds", "30")),
@@ -117,8 +118,8 @@ record Release(string Version, string FileName, byte[] Bytes, string Sha256);
 
 sealed class Device
 {
-    public Guid Id { get; } = Guid.NewGuid();
-    public string Token { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public string Token { get; init; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
     public required string Label { get; init; }
     public required string Fingerprint { get; init; }
     public bool Revoked { get; set; }
@@ -126,13 +127,13 @@ sealed class Device
 
 sealed class Session
 {
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; init; } = Guid.NewGuid();
     public required Guid DeviceId { get; init; }
     public required DateTimeOffset Start { get; init; }
     public DateTimeOffset? End { get; set; }
     public bool Recovered { get; set; }
     public DateTimeOffset? LastBeat { get; set; }
-    public List<(DateTimeOffset Start, DateTimeOffset? End)> Away { get; } = [];
+    public List<(DateTimeOffset Start, DateTimeOffset? End)> Away { get; init; } = [];
     public DateOnly WorkDate => DateOnly.FromDateTime(Start.LocalDateTime);
 
     public int AtWorkSec(DateTimeOffset now) => (int)((End ?? now) - Start).TotalSeconds;
@@ -161,19 +162,44 @@ record Hours(TimeOnly Start, TimeOnly End, string Weekdays)
     public bool IsWorkday(DateOnly day) => Weekdays.Contains(((int)day.DayOfWeek).ToString());
 }
 
-sealed class World(Employee employee, int idleMinutes, int heartbeatSeconds, Hours? hours)
+/// <summary>What --data keeps across a restart.</summary>
+record Snapshot(Employee Employee, List<Device> Devices, List<Session> Sessions, Dictionary<Guid, Guid> Events, int Unread);
+
+sealed class World
 {
+    private static readonly JsonSerializerOptions Json = new() { IncludeFields = true };
     private readonly object _gate = new();
+    private readonly string _dataPath;
+    private readonly Hours? _hours;
     private readonly Dictionary<string, DateTimeOffset> _codes = [];
     private readonly List<Device> _devices = [];
     private readonly List<Session> _sessions = [];
     /// <summary>Each clock event's clientEventId and the session it opened or closed.</summary>
     private readonly Dictionary<Guid, Session> _events = [];
 
-    public Employee Employee { get; } = employee;
-    public int IdleMinutes { get; } = idleMinutes;
-    public int HeartbeatSeconds { get; } = heartbeatSeconds;
+    public World(string dataPath, Employee employee, int idleMinutes, int heartbeatSeconds, Hours? hours)
+    {
+        (_dataPath, Employee, IdleMinutes, HeartbeatSeconds, _hours) = (dataPath, employee, idleMinutes, heartbeatSeconds, hours);
+        if (dataPath.Length == 0 || !File.Exists(dataPath)) return;
+        var saved = JsonSerializer.Deserialize<Snapshot>(File.ReadAllText(dataPath), Json)!;
+        Employee = employee with { Id = saved.Employee.Id };
+        _devices.AddRange(saved.Devices);
+        _sessions.AddRange(saved.Sessions);
+        foreach (var (eventId, sessionId) in saved.Events) _events[eventId] = _sessions.First(s => s.Id == sessionId);
+        Unread = saved.Unread;
+    }
+
+    public Employee Employee { get; }
+    public int IdleMinutes { get; }
+    public int HeartbeatSeconds { get; }
     public int Unread { get; set; }
+
+    private void Keep()
+    {
+        if (_dataPath.Length == 0) return;
+        File.WriteAllText(_dataPath, JsonSerializer.Serialize(
+            new Snapshot(Employee, _devices, _sessions, _events.ToDictionary(e => e.Key, e => e.Value.Id), Unread), Json));
+    }
     public Release? Release { get; private set; }
 
     private static DateTimeOffset Now => DateTimeOffset.Now;
@@ -188,13 +214,21 @@ sealed class World(Employee employee, int idleMinutes, int heartbeatSeconds, Hou
             var device = header.StartsWith("Device ")
                 ? _devices.FirstOrDefault(d => d.Token == header["Device ".Length..] && !d.Revoked)
                 : null;
-            return device is null ? Results.Text("unknown or revoked device", statusCode: 401) : handle(device);
+            if (device is null) return Results.Text("unknown or revoked device", statusCode: 401);
+            var result = handle(device);
+            Keep();
+            return result;
         }
     }
 
     public IResult Act(Action action)
     {
-        lock (_gate) action();
+        lock (_gate)
+        {
+            action();
+            Keep();
+        }
+
         return Results.Redirect("/devices");
     }
 
@@ -206,6 +240,7 @@ sealed class World(Employee employee, int idleMinutes, int heartbeatSeconds, Hou
                 return Results.Text("invalid or expired code", statusCode: 400);
             var device = new Device { Label = label, Fingerprint = fingerprint };
             _devices.Add(device);
+            Keep();
             return Results.Json(new { deviceId = device.Id, employeeId = Employee.Id, deviceToken = device.Token });
         }
     }
@@ -328,9 +363,9 @@ sealed class World(Employee employee, int idleMinutes, int heartbeatSeconds, Hou
     private (int Late, int Early, bool Pending) Judge(DateOnly day)
     {
         var sessions = Between(day, day);
-        if (hours is null || sessions.Count == 0) return (0, 0, day >= TodayDate);
-        var start = day.ToDateTime(hours.Start);
-        var end = day.ToDateTime(hours.End);
+        if (_hours is null || sessions.Count == 0) return (0, 0, day >= TodayDate);
+        var start = day.ToDateTime(_hours.Start);
+        var end = day.ToDateTime(_hours.End);
         var pending = sessions.Any(s => s.End is null) || (day == TodayDate && DateTime.Now < end);
         var late = (int)Math.Max(0, (sessions[0].Start.LocalDateTime - start).TotalMinutes);
         var early = pending ? 0 : (int)Math.Max(0, (end - sessions.Max(s => s.End!.Value).LocalDateTime).TotalMinutes);
@@ -343,20 +378,20 @@ sealed class World(Employee employee, int idleMinutes, int heartbeatSeconds, Hou
         var (late, early, pending) = Judge(today);
         return Results.Json(new
         {
-            scheduleKind = hours is null ? "NONE" : "FIXED",
-            isWorkday = hours?.IsWorkday(today) ?? today.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday),
-            scheduledStart = hours is null ? null : today.ToDateTime(hours.Start).ToString("s", CultureInfo.InvariantCulture),
-            scheduledEnd = hours is null ? null : today.ToDateTime(hours.End).ToString("s", CultureInfo.InvariantCulture),
-            isFallbackSchedule = hours is null, lateMinutes = late, earlyLeaveMinutes = early, isPending = pending,
+            scheduleKind = _hours is null ? "NONE" : "FIXED",
+            isWorkday = _hours?.IsWorkday(today) ?? today.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday),
+            scheduledStart = _hours is null ? null : today.ToDateTime(_hours.Start).ToString("s", CultureInfo.InvariantCulture),
+            scheduledEnd = _hours is null ? null : today.ToDateTime(_hours.End).ToString("s", CultureInfo.InvariantCulture),
+            isFallbackSchedule = _hours is null, lateMinutes = late, earlyLeaveMinutes = early, isPending = pending,
         });
     }
 
     public IResult Judgment(DateOnly from, DateOnly to)
     {
         var days = new List<object>();
-        for (var day = from; hours is not null && day <= to && day <= TodayDate; day = day.AddDays(1))
+        for (var day = from; _hours is not null && day <= to && day <= TodayDate; day = day.AddDays(1))
         {
-            if (!hours.IsWorkday(day)) continue;
+            if (!_hours.IsWorkday(day)) continue;
             var (late, early, _) = Judge(day);
             days.Add(new
             {
