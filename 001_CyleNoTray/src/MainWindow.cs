@@ -142,7 +142,7 @@ public sealed class MainWindow : Form
         summary.Controls.AddRange([Summary, BarsCaption]);
 
         foreach (var key in new[] { "record.col.date", "today.clockIn", "today.clockOut", "today.atWork", "today.realWork", "today.away", "record.col.note" })
-            Records.Columns.Add(Strings.T(key), key switch { "record.col.note" => 260, "record.col.date" => 130, _ => 80 });
+            Records.Columns.Add(Strings.T(key), key switch { "record.col.note" => 260, "record.col.date" => 150, _ => 80 });
         _chart.Paint += (_, e) => DrawBars(e.Graphics);
         _chart.Resize += (_, _) => _chart.Invalidate();
 

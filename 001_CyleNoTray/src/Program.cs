@@ -32,9 +32,15 @@ public static class Program
         listener.Start();
         File.WriteAllText(portFile, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
 
+        // The consent and first pairing dialogs run inside the constructor: declining either has
+        // already ended the app there, before any message loop would start.
         var app = new TrayApplication();
-        _ = ListenAsync(listener, () => app.ExitRequested, app.RequestShowWindow);
-        Application.Run(app);
+        if (!app.ExitRequested)
+        {
+            _ = ListenAsync(listener, () => app.ExitRequested, app.RequestShowWindow);
+            Application.Run(app);
+        }
+
         listener.Stop();
         File.Delete(portFile);
     }
