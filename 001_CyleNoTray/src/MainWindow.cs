@@ -16,7 +16,8 @@ public sealed class MainWindow : Form
     private readonly Func<Guid?> _employeeId;
     private readonly Func<CancellationToken> _shutdown;
     private readonly Func<Task<bool>> _pair;
-    private bool _refreshing;
+    /// <summary>The last load asked for; each load starts after the one before it.</summary>
+    private Task _loading = Task.CompletedTask;
     private bool _askingToPair;
 
     internal readonly Label Header = new() { AutoSize = true, Font = new Font(SystemFonts.MessageBoxFont.FontFamily, 11, FontStyle.Bold) };
@@ -183,10 +184,16 @@ public sealed class MainWindow : Form
     public string Geometry() => $"window shown: {Width}x{Height} at {Left},{Top}";
 
     /// <summary>Loads the header, today and the work record; every failure ends in the status line.</summary>
-    public async Task RefreshAsync()
+    public Task RefreshAsync() => _loading = After(_loading, RefreshCoreAsync);
+
+    private static async Task After(Task previous, Func<Task> next)
     {
-        if (_refreshing) return;
-        _refreshing = true;
+        await previous;
+        await next();
+    }
+
+    private async Task RefreshCoreAsync()
+    {
         try
         {
             if (_employeeId() is not { } employeeId)
@@ -212,11 +219,7 @@ public sealed class MainWindow : Form
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            Status.Text = Strings.T("status.noSummary") + " — " + exception.Message;
-        }
-        finally
-        {
-            _refreshing = false;
+            Status.Text = Strings.T("status.noSummary");
         }
     }
 
@@ -306,21 +309,20 @@ public sealed class MainWindow : Form
         return records.Count;
     }
 
-    private async Task RefreshRecordAsync()
+    private Task RefreshRecordAsync() => _settingPeriod ? Task.CompletedTask : _loading = After(_loading, async () =>
     {
-        if (_settingPeriod || _refreshing || _employeeId() is not { } employeeId) return;
-        _refreshing = true;
+        if (_employeeId() is not { } employeeId) return;
         try
         {
             Status.Text = Strings.T("status.loading");
             var count = await LoadRecordAsync(employeeId, _shutdown());
             Status.Text = Strings.T("status.refreshed", Day(From.Value), Day(To.Value), count, DateTime.Now.ToString("HH:mm:ss"));
         }
-        finally
+        catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            _refreshing = false;
+            Status.Text = Strings.T("status.noSummary");
         }
-    }
+    });
 
     private async Task ChoosePresetAsync()
     {
