@@ -385,7 +385,9 @@ public sealed class MainWindow : Form
             var h2 = height * Math.Max(0, Bars[i].RealWorkSec) / (float)max;
             graphics.FillRectangle(atWork, x, height - h1, w, h1);
             graphics.FillRectangle(real, x + w * 0.25f, height - h2, w * 0.5f, h2);
-            graphics.DrawString(Bars[i].Label, Font, Brushes.DimGray, new RectangleF(i * width, height + 2, width, 16), format);
+            // Labels are left out where bars are too narrow to hold them.
+            if (width >= graphics.MeasureString(Bars[i].Label, Font).Width)
+                graphics.DrawString(Bars[i].Label, Font, Brushes.DimGray, new RectangleF(i * width, height + 2, width, 16), format);
         }
     }
 
