@@ -7,18 +7,11 @@ namespace CyleNo.Tray;
 /// The first-run notice of what the app records and never records. Agreeing closes it with OK,
 /// declining with Cancel.
 /// </summary>
-public sealed class ConsentForm : Form
+public sealed class ConsentForm : DialogForm
 {
     public ConsentForm()
+        : base(Strings.T("app.consentWindow"))
     {
-        Text = Strings.T("app.consentWindow");
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterScreen;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Padding = new Padding(16);
 
         var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Dock = DockStyle.Fill };
         body.Controls.Add(Line(Strings.T("consent.title"), 13, FontStyle.Bold));

@@ -214,7 +214,7 @@ public sealed class MainWindow : Form
                 EngineStatus.Offline => Strings.T("status.offlineLong"),
                 EngineStatus.Unpaired => Strings.T("status.unpairedLong"),
                 _ when summary is null => Strings.T("status.noSummary"),
-                _ => Strings.T("status.refreshed", Day(From.Value), Day(To.Value), count, DateTime.Now.ToString("HH:mm:ss")),
+                _ => Refreshed(count),
             };
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -316,7 +316,7 @@ public sealed class MainWindow : Form
         {
             Status.Text = Strings.T("status.loading");
             var count = await LoadRecordAsync(employeeId, _shutdown());
-            Status.Text = Strings.T("status.refreshed", Day(From.Value), Day(To.Value), count, DateTime.Now.ToString("HH:mm:ss"));
+            Status.Text = Refreshed(count);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -451,6 +451,9 @@ public sealed class MainWindow : Form
         if (disposing) _client.DeviceRejected -= OnDeviceRejected;
         base.Dispose(disposing);
     }
+
+    private string Refreshed(int count) =>
+        Strings.T("status.refreshed", Day(From.Value), Day(To.Value), count, DateTime.Now.ToString("HH:mm:ss"));
 
     private static string Day(DateTime day) => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 

@@ -9,7 +9,7 @@ namespace CyleNo.Tray;
 /// Pairs this device with a code issued on the web. Closes with OK once the server accepted the
 /// code, with <see cref="Result"/> and the <see cref="ServerUrl"/> that was used.
 /// </summary>
-public sealed class PairingForm : Form
+public sealed class PairingForm : DialogForm
 {
     private readonly CyleNoClient _client;
     private readonly TextBox _serverUrl = new() { Width = 340 };
@@ -18,16 +18,9 @@ public sealed class PairingForm : Form
     private readonly Label _message = new() { AutoSize = true, MaximumSize = new Size(340, 0), ForeColor = Color.DarkRed };
 
     public PairingForm(CyleNoClient client, string serverUrl, bool pairedBefore)
+        : base(Strings.T(pairedBefore ? "app.repairWindow" : "app.pairWindow"))
     {
         _client = client;
-        Text = Strings.T(pairedBefore ? "app.repairWindow" : "app.pairWindow");
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterScreen;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Padding = new Padding(16);
         _serverUrl.Text = serverUrl;
 
         var openWeb = new Button { Text = Strings.T("pair.openWeb"), AutoSize = true };

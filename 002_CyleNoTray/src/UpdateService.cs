@@ -82,7 +82,8 @@ public sealed class UpdateService(UpdateStore store, IUpdateSource source, IUpda
     /// <summary>Launches the staged update unless attendance is in progress; true when it was launched.</summary>
     public bool TryInstall(bool busy)
     {
-        if (busy || Status != UpdateStatus.Ready || store.Load() is not { } staged) return false;
+        // One read of the staged file: Ready is a staged update that has not yet used up its attempts.
+        if (busy || store.Load() is not { FailedInstalls: < MaxInstallAttempts } staged) return false;
         try
         {
             installer.Launch(staged);
