@@ -28,6 +28,8 @@ public sealed class TrayApplication : ApplicationContext
     private readonly LocalStore _store = new(null);
     private readonly CyleNoClient _client = new();
     private readonly CancellationTokenSource _shutdown = new();
+    /// <summary>Ends the current engine's run loop: on shutdown, or when a re-pair replaces the engine.</summary>
+    private CancellationTokenSource _engineRun;
     private readonly Control _ui = new();
     private TrayState _state;
     private MainWindow? _window;
@@ -41,6 +43,7 @@ public sealed class TrayApplication : ApplicationContext
 
         _state = _store.Load();
         _engine = new SessionEngine(_store, _client, _state, null);
+        _engineRun = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
         // The server URL is read through a lambda so a later pairing that changes ServerUrl is
         // picked up without rebuilding the update service.
         _updates = UpdateService.ForApp(_store, () => _state.ServerUrl ?? DefaultServerUrl, true);
@@ -275,7 +278,7 @@ public sealed class TrayApplication : ApplicationContext
         await _engine.LoadSettingsAsync(_shutdown.Token);
         await ResumeAsync();
         Refresh();
-        _engine.RunAsync(_shutdown.Token);
+        _engine.RunAsync(_engineRun.Token);
     }
 
     private async Task ResumeAsync()
@@ -339,13 +342,15 @@ public sealed class TrayApplication : ApplicationContext
 
         _client.Configure(_state.ServerUrl, form.Result.DeviceToken);
         // The old engine is replaced, not reconfigured, so it must be rewired; its handlers stay
-        // attached to the discarded instance.
+        // attached to the discarded instance, whose run loop is stopped first.
+        _engineRun.Cancel();
+        _engineRun = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
         _engine = new SessionEngine(_store, _client, _state, null);
         WireEngine();
 
         await _engine.LoadSettingsAsync(_shutdown.Token);
         Refresh();
-        _engine.RunAsync(_shutdown.Token);
+        _engine.RunAsync(_engineRun.Token);
 
         _icon.ShowBalloonTip(4000, RunValueName, Strings.T("notice.paired"), ToolTipIcon.Info);
         return true;

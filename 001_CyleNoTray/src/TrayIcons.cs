@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace CyleNo.Tray;
@@ -98,11 +99,17 @@ public static class TrayIcons
             }
         }
 
-        // The clone is returned because the icon made from a handle is disposed here; the handle
-        // from GetHicon is not destroyed.
-        using var icon = Icon.FromHandle(bitmap.GetHicon());
-        return (Icon)icon.Clone();
+        // The clone is returned because the icon made from a handle is disposed here; the clone
+        // holds its own copy, so the handle from GetHicon is destroyed on Windows, which owns it.
+        var handle = bitmap.GetHicon();
+        using var icon = Icon.FromHandle(handle);
+        var clone = (Icon)icon.Clone();
+        if (OperatingSystem.IsWindows()) DestroyIcon(handle);
+        return clone;
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
 
     private static void DrawFace(Graphics g, Rectangle box, Color colour, float width)
     {

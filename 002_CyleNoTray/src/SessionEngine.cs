@@ -90,9 +90,11 @@ public sealed partial class SessionEngine
         if (_state.SessionId is not { } sessionId) return false;
 
         var response = await _client.HeartbeatAsync(sessionId, ct);
-        if (response.Outcome == Outcome.Success)
+        // An unreachable server says nothing about the session, so it is kept like one that
+        // answered: the run loop's beats or crash recovery settle it once the server is back.
+        if (response.Outcome is Outcome.Success or Outcome.Unreachable)
         {
-            _store.Log($"resumed session {_state.SessionId}");
+            _store.Log($"resumed session {_state.SessionId} ({response.Outcome})");
             return true;
         }
 
@@ -239,6 +241,8 @@ public sealed partial class SessionEngine
         _state.LastBeatAt = DateTimeOffset.UtcNow;
         _store.Save(_state);
         _isAway = false;
+        // A clock-in the server answered proves it is reachable, even after a queued one left Offline.
+        _serverReachable = true;
         // Resets the heartbeat clock so the first beat comes one full interval after clock-in.
         _lastHeartbeat = DateTimeOffset.UtcNow;
         Changed?.Invoke();
@@ -574,8 +578,10 @@ public sealed partial class SessionEngine
         }
 
         // The whole outbox is rewritten from this pass, so entries that succeeded or were refused
-        // are removed together in one save.
-        _store.ReplaceOutbox(remaining);
+        // are removed together in one save; rows queued while this pass awaited its replays stay
+        // behind it.
+        var read = pending.Select(entry => entry.ClientEventId).ToHashSet();
+        _store.ReplaceOutbox(remaining.Concat(_store.ReadOutbox().Where(entry => !read.Contains(entry.ClientEventId))));
     }
 
     private void SettleQueuedClockIn(CallResult response)

@@ -102,6 +102,13 @@ public class EngineTests
         var tray = await Tray.PairedWith(server);
         await tray.Engine.ClockInAsync(default);
 
+        // With the server down at restart the session is kept for the question.
+        server.Stop();
+        await tray.Restart();
+        Assert.True(await tray.Engine.ResumeOrRecoverAsync(default));
+        Assert.NotNull(tray.Store.Load().LastBeatAt);
+        server.Start();
+
         await tray.Restart();
         Assert.True(await tray.Engine.ResumeOrRecoverAsync(default));
         Assert.True(await tray.Engine.RecoverCrashedSessionAsync(default));

@@ -60,7 +60,12 @@ public class OutboxTests
     {
         var sessionId = Guid.NewGuid();
         var answer = new CallResult(Outcome.Ok, $"{{\"sessionId\":\"{sessionId}\"}}", null);
-        var (engine, store, state) = Engine(new ScriptedClient((_, _) => answer));
+        Func<Task<string?>>? pressed = null;
+        var (engine, store, state) = Engine(new ScriptedClient((_, _) =>
+        {
+            Interlocked.Exchange(ref pressed, null)?.Invoke();
+            return answer;
+        }));
         var refused = 0;
         engine.QueuedClockInRefused += () => refused++;
 
@@ -85,5 +90,11 @@ public class OutboxTests
         Assert.False(engine.IsClockedIn);
         Assert.Equal(1, refused);
         Assert.Empty(store.ReadOutbox());
+
+        // A clock-out pressed while the clock-in's replay is on its way stays queued behind it.
+        await engine.ClockInAsync(default);
+        pressed = () => engine.ClockOutAsync(default);
+        await engine.FlushOutboxAsync(default);
+        Assert.Equal("/attendance/clock-out", Assert.Single(store.ReadOutbox()).Path);
     }
 }
