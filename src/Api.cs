@@ -11,7 +11,6 @@ public enum EngineStatus { Unpaired, ClockedOut, Working, Away, Offline }
 public enum Outcome
 {
     Ok,            // server applied it
-    Success = Ok,
     /// <summary>
     /// Stored requests with this outcome can be dropped rather than replayed.
     /// </summary>

@@ -92,7 +92,7 @@ public sealed partial class SessionEngine
         var response = await _client.HeartbeatAsync(sessionId, ct);
         // An unreachable server says nothing about the session, so it is kept like one that
         // answered: the run loop's beats or crash recovery settle it once the server is back.
-        if (response.Outcome is Outcome.Success or Outcome.Unreachable)
+        if (response.Outcome is Outcome.Ok or Outcome.Unreachable)
         {
             _store.Log($"resumed session {_state.SessionId} ({response.Outcome})");
             return true;
@@ -121,7 +121,7 @@ public sealed partial class SessionEngine
             return false;
 
         var response = await _client.RecoverAsync(sessionId, lastBeatAt, ct);
-        if (response.Outcome == Outcome.Success)
+        if (response.Outcome == Outcome.Ok)
         {
             _state.SessionId = null;
             _state.LastBeatAt = null;
@@ -220,12 +220,12 @@ public sealed partial class SessionEngine
             return null;
         }
 
-        if (outcome != Outcome.Success || response is null)
+        if (outcome != Outcome.Ok || response is null)
         {
             // The engine reports the refusal itself, so the caller has a string
             // for every outcome.
             _store.Log($"clock-in failed: {outcome}");
-            // Unreachable is handled above, so that arm is never taken here; a Success with no
+            // Unreachable is handled above, so that arm is never taken here; an Ok with no
             // body falls through to the generic failure message.
             return outcome switch
             {
@@ -283,13 +283,13 @@ public sealed partial class SessionEngine
             QueueClockOut(eventId, pressedAt);
             _store.Log("clock-out queued (offline)");
         }
-        else if (response.Outcome != Outcome.Success)
+        else if (response.Outcome != Outcome.Ok)
         {
             _store.Log("clock-out refused: " + response.Error);
             return Strings.T("engine.clockOutFailed");
         }
 
-        // Reached on Success and on a queued Unreachable clock-out alike; either way the tray
+        // Reached on Ok and on a queued Unreachable clock-out alike; either way the tray
         // treats the employee as clocked out.
         _state.SessionId = null;
         _state.LastBeatAt = null;
@@ -467,7 +467,7 @@ public sealed partial class SessionEngine
             Changed?.Invoke();
         }
 
-        if (response.Outcome == Outcome.Success)
+        if (response.Outcome == Outcome.Ok)
         {
             _state.LastBeatAt = DateTimeOffset.UtcNow;
             _store.Save(_state);
@@ -553,13 +553,13 @@ public sealed partial class SessionEngine
             }
 
             var response = await _client.ReplayAsync(entry.Path, entry.BodyJson, ct);
-            // Only Success and Refused settle the queued clock-in; an Unreachable replay leaves
+            // Only Ok and Refused settle the queued clock-in; an Unreachable replay leaves
             // PendingClockInEventId set so Status stays Offline and the row is retried on the next
             // tick.
-            if (entry.ClientEventId == _state.PendingClockInEventId && response.Outcome is Outcome.Success or Outcome.Refused)
+            if (entry.ClientEventId == _state.PendingClockInEventId && response.Outcome is Outcome.Ok or Outcome.Refused)
                 SettleQueuedClockIn(response);
 
-            if (response.Outcome == Outcome.Success)
+            if (response.Outcome == Outcome.Ok)
                 continue;
 
             if (response.Outcome == Outcome.Refused)
@@ -590,7 +590,7 @@ public sealed partial class SessionEngine
         // refused.
         _state.PendingClockInEventId = null;
 
-        // A session id is taken only when the body carries one, whichever of Success or Refused
+        // A session id is taken only when the body carries one, whichever of Ok or Refused
         // brought it here.
         if (ReadSessionId(response.Body) is { } sessionId)
         {
