@@ -10,9 +10,9 @@ public static class Strings
 {
     /// <summary>
     /// Static initialisers run in textual order, but a const is a compile-time constant, so reading
-    /// _Fallback here is fine even though it is declared below.
+    /// Fallback here is fine even though it is declared below.
     /// </summary>
-    private static string _locale = _Fallback;
+    private static string _locale = Fallback;
 
     /// <summary>
     /// The order matters only for the language menu; membership here is what every setter checks,
@@ -21,9 +21,9 @@ public static class Strings
     public static readonly string[] Locales = ["ko", "en"];
     /// <summary>
     /// The fallback must be a key of Catalogue and must hold every key, because T reads
-    /// Catalogue[_Fallback] without a check and would throw if it were missing.
+    /// Catalogue[Fallback] without a check and would throw if it were missing.
     /// </summary>
-    private const string _Fallback = "ko";
+    private const string Fallback = "ko";
 
     /// <summary>The locale now in use.</summary>
     public static string Locale => _locale;
@@ -35,7 +35,7 @@ public static class Strings
         // windows refreshed go through Adopt or Choose instead.
         _locale = locale is not null && Array.IndexOf(Locales, locale) >= 0
             ? locale
-            : _Fallback;
+            : Fallback;
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public static class Strings
         // culture name.
         var os = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
         // A Windows language with no table, say "ja", lands on Korean rather than English.
-        _locale = Array.IndexOf(Locales, os) >= 0 ? os : _Fallback;
+        _locale = Array.IndexOf(Locales, os) >= 0 ? os : Fallback;
     }
 
     /// <summary>
@@ -70,7 +70,7 @@ public static class Strings
     public static string T(string key)
         => Catalogue.TryGetValue(_locale, out var table) && table.TryGetValue(key, out var text)
             ? text
-            : Catalogue[_Fallback].GetValueOrDefault(key) ?? key;
+            : Catalogue[Fallback].GetValueOrDefault(key) ?? key;
 
     /// <summary>A string with placeholders, filled in the current culture.</summary>
     public static string T(string key, params object?[] values)
