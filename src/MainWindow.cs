@@ -79,10 +79,7 @@ public sealed class MainWindow : Form
         startup.Click += (_, _) => setStartup(startup.Checked);
         var language = new ToolStripMenuItem(Strings.T("menu.language"));
         foreach (var locale in Strings.Locales)
-        {
-            var code = locale;
-            language.DropDownItems.Add(new ToolStripMenuItem(Strings.LocaleName(code), null, (_, _) => chooseLocale(code)) { Checked = Strings.Locale == code });
-        }
+            language.DropDownItems.Add(new ToolStripMenuItem(Strings.LocaleName(locale), null, (_, _) => chooseLocale(locale)) { Checked = Strings.Locale == locale });
 
         var pairItem = new ToolStripMenuItem(Strings.T(pairMenuKey()), null, async (_, _) => await _pair());
         settings.DropDownOpening += (_, _) => pairItem.Text = Strings.T(pairMenuKey());

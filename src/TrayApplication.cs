@@ -94,12 +94,10 @@ public sealed class TrayApplication : ApplicationContext
         var languageItem = new ToolStripMenuItem(Strings.T("menu.language")) { Tag = "menu.language" };
         foreach (var locale in Strings.Locales)
         {
-            // Copied into a loop-local so each click handler holds its own locale code.
-            var code = locale;
-            var localeItem = new ToolStripMenuItem(Strings.LocaleName(code)) { Checked = Strings.Locale == code };
+            var localeItem = new ToolStripMenuItem(Strings.LocaleName(locale)) { Checked = Strings.Locale == locale };
             localeItem.Click += (_, _) =>
             {
-                if (Strings.Choose(code, _state, _store))
+                if (Strings.Choose(locale, _state, _store))
                 {
                     RelabelMenu();
                 }
