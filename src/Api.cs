@@ -28,7 +28,7 @@ public enum Outcome
 /// </remarks>
 public interface ICyleNoClient
 {
-    Task<(Outcome Outcome, ClockInResult Result)> ClockInAsync(Guid employeeId, Guid? deviceId, Guid clientEventId, CancellationToken ct);
+    Task<(Outcome Outcome, ClockInResult? Result)> ClockInAsync(Guid employeeId, Guid? deviceId, Guid clientEventId, CancellationToken ct);
     Task<CallResult> ClockOutAsync(Guid employeeId, Guid? deviceId, Guid clientEventId, CancellationToken ct);
     Task<CallResult> HeartbeatAsync(Guid sessionId, CancellationToken ct);
     Task<CallResult> IdleStartAsync(Guid sessionId, Guid clientEventId, DateTimeOffset at, CancellationToken ct);
@@ -38,7 +38,7 @@ public interface ICyleNoClient
     /// bodyJson is sent as stored, so the event ids inside it stay the same across retries.
     /// </summary>
     Task<CallResult> ReplayAsync(string path, string bodyJson, CancellationToken ct);
-    Task<ServerSettings> SettingsAsync(CancellationToken ct);
+    Task<ServerSettings?> SettingsAsync(CancellationToken ct);
 }
 
 /// <summary>The state of the staged update.</summary>

@@ -14,8 +14,8 @@ public sealed record ServerSettings(int IdleMinutes, int HeartbeatSeconds);
 
 /// <summary>日の所定枠＋判定。</summary>
 public sealed record DaySchedule(
-    string ScheduledStart,
-    string ScheduledEnd,
+    string? ScheduledStart,
+    string? ScheduledEnd,
     bool IsFallback,
     int LateMinutes,
     int EarlyLeaveMinutes,

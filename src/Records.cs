@@ -20,4 +20,4 @@ public sealed record ReportRow(string Label, string From, string To, int TimeAtW
 /// <summary>
 /// Recovered marks a row rebuilt after an interrupted session.
 /// </summary>
-public sealed record RecordRow(string WorkDate, string ClockIn, string ClockOut, int TimeAtWorkSec, int RealWorkSec, int AwaySec, bool IdleMeasurable, bool Recovered);
+public sealed record RecordRow(string WorkDate, string ClockIn, string? ClockOut, int TimeAtWorkSec, int RealWorkSec, int AwaySec, bool IdleMeasurable, bool Recovered);

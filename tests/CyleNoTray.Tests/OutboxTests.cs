@@ -15,14 +15,14 @@ public class OutboxTests
             return Task.FromResult(replay(path, bodyJson));
         }
 
-        public Task<(Outcome Outcome, ClockInResult Result)> ClockInAsync(Guid employeeId, Guid? deviceId, Guid clientEventId, CancellationToken ct) =>
-            Task.FromResult<(Outcome, ClockInResult)>((Outcome.Unreachable, null!));
+        public Task<(Outcome Outcome, ClockInResult? Result)> ClockInAsync(Guid employeeId, Guid? deviceId, Guid clientEventId, CancellationToken ct) =>
+            Task.FromResult<(Outcome, ClockInResult?)>((Outcome.Unreachable, null));
         public Task<CallResult> ClockOutAsync(Guid employeeId, Guid? deviceId, Guid clientEventId, CancellationToken ct) => Unreachable;
         public Task<CallResult> HeartbeatAsync(Guid sessionId, CancellationToken ct) => Unreachable;
         public Task<CallResult> IdleStartAsync(Guid sessionId, Guid clientEventId, DateTimeOffset at, CancellationToken ct) => Unreachable;
         public Task<CallResult> IdleEndAsync(Guid sessionId, Guid clientEventId, DateTimeOffset at, CancellationToken ct) => Unreachable;
         public Task<CallResult> RecoverAsync(Guid sessionId, DateTimeOffset clientClockOutAt, CancellationToken ct) => Unreachable;
-        public Task<ServerSettings> SettingsAsync(CancellationToken ct) => Task.FromResult<ServerSettings>(null!);
+        public Task<ServerSettings?> SettingsAsync(CancellationToken ct) => Task.FromResult<ServerSettings?>(null);
         private static Task<CallResult> Unreachable => Task.FromResult(new CallResult(Outcome.Unreachable, null, "down"));
     }
 
