@@ -1,7 +1,7 @@
 namespace CyleNo.Tray;
 
 /// <summary>
-/// 勤怠チェック画面の WorkReport。
+/// The work record's report for a period: one row per group, and the length of a standard day.
 /// </summary>
 public sealed record WorkReport(
     string From,
@@ -9,10 +9,10 @@ public sealed record WorkReport(
     int StandardDaySec,
     IReadOnlyList<ReportRow> Rows);
 
-/// <summary>設定画面の値。</summary>
+/// <summary>The server's idle threshold and heartbeat interval.</summary>
 public sealed record ServerSettings(int IdleMinutes, int HeartbeatSeconds);
 
-/// <summary>日の所定枠＋判定。</summary>
+/// <summary>Today's scheduled hours and verdict.</summary>
 public sealed record DaySchedule(
     string? ScheduledStart,
     string? ScheduledEnd,
@@ -21,14 +21,14 @@ public sealed record DaySchedule(
     int EarlyLeaveMinutes,
     bool IsPending);
 
-/// <summary>図表示用 verdict 行。</summary>
+/// <summary>One day's verdict, for the work record's notes.</summary>
 public sealed record DayVerdict(
     string Date,
     int LateMinutes,
     int EarlyLeaveMinutes,
     bool IsAbsent);
 
-/// <summary>従業員＋組織。</summary>
+/// <summary>The employee and their organisation.</summary>
 public sealed record EmployeeProfile(
     string EmployeeName,
     string CompanyName,
@@ -36,7 +36,7 @@ public sealed record EmployeeProfile(
     string CountryCode,
     string Locale);
 
-/// <summary>サーバー呼び出しの結果。</summary>
+/// <summary>How a server call came back, with its body or error.</summary>
 public sealed record CallResult(
     Outcome Outcome,
     string? Body,
