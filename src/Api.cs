@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-
 namespace CyleNo.Tray;
 
 /// <summary>The tray engine's working phase.</summary>
